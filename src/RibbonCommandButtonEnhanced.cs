@@ -76,7 +76,7 @@ namespace Autodesk.Map.IM.RibbonItems
         {
             switch (ea.Id)
             {
-                case StateChangeEvent.DocumentActivated:
+                case StateChangeEvent.ActiveDocumentChanged:
                      // A direct cast, so an InnerSender of another type throws. A null document
                      // skips the update.
                      Document document = (Document)ea.InnerSender;

@@ -16,9 +16,12 @@ using Autodesk.Map.IM.Forms.Events;
 using Autodesk.Map.IM.Map.GWS.WebConfiguration;
 using Autodesk.Map.IM.RibbonItems.Properties;
 using JetBrains.Annotations;
+using Application = Autodesk.Map.IM.Forms.Application;
 
 namespace Autodesk.Map.IM.RibbonItems
 {
+	using Exception = System.Exception;
+
 	/// <summary>
 	/// Exposes all API functions that are necessary for Ribbon Button Items
 	/// </summary>

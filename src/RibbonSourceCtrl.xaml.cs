@@ -9,8 +9,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Autodesk.Map.IM.Data;
-using Autodesk.Map.IM.Data.Connection;
-using Autodesk.Map.IM.Exception.Dialog;
 using Autodesk.Map.IM.Forms;
 
 namespace Autodesk.Map.IM.RibbonItems

@@ -6,6 +6,8 @@ using Autodesk.Map.IM.Forms.UserControls.Utils;
 using Autodesk.Map.IM.RibbonItems.Properties;
 
 namespace Autodesk.Map.IM.RibbonItems.SaveDisplayModel {
+    using Exception = System.Exception;
+
     internal abstract class SaveDisplayModelCommand {
         #region Abstract Members
 
