@@ -1,7 +1,7 @@
 /*
  * Base user control whose load and unload handlers wrap subclass logic, so any exception is
- * reported through ModuleExceptionHandler instead of propagating into WPF. Nothing here attaches
- * OnLoaded or OnUnload to events.
+ * reported through ModuleExceptionHandler instead of propagating into WPF. Each control's XAML
+ * attaches OnLoaded and OnUnload to the Loaded and Unloaded events of its root element.
  */
 using System;
 using System.Windows;
