@@ -411,7 +411,7 @@ namespace Autodesk.Map.IM.RibbonItems
           // document.
           bool isLeisureMode = false;
           string bla = "";
-          if (doc.UserData.ContainsKey("DisplayModelMapName"))
+          if (doc.UserData.ContainsKey("DisplayModelName"))
             bla = (string)doc.UserData["DisplayModelName"];
           if ((m_uiServices.CurrentDisplayModel != null && m_uiServices.CurrentDisplayModel.Definition.Name.Equals(bla)) ||
             (m_uiServices.PreviousDisplayModel != null && m_uiServices.PreviousDisplayModel.Definition.Name.Equals(bla)))
