@@ -85,7 +85,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
     /// <summary>
     /// The open drawings and the active one.
     /// </summary>
-    public class DocumentCollection : IEnumerable<Document>
+    public class DocumentCollection
     {
         private readonly List<Document> documents = new List<Document>();
 
@@ -97,16 +97,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public void Add(Document document)
         {
             documents.Add(document);
-        }
-
-        public IEnumerator<Document> GetEnumerator()
-        {
-            return documents.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 
