@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Autodesk.Map.IM.Exception.DbException;
 using Xunit;
 
@@ -9,7 +10,7 @@ namespace Autodesk.Map.IM.RibbonItems.Tests
         [Fact]
         public void ExceptionOpensTheExceptionDialog()
         {
-            ModuleExceptionHandler.HandleException(new InvalidOperationException("The map is locked."));
+            ModuleExceptionHandler.HandleException(new InvalidOperationException("The map is locked.", new IOException("Disk full")));
 
             Assert.Equal("System.InvalidOperationException: The map is locked.", Output.Trim());
         }

@@ -70,7 +70,7 @@ namespace Autodesk.Map.IM.RibbonItems.Tests
         [Fact]
         public void ConnectionChangesReachStateChangedWithTheirSenderAndEventData()
         {
-            Open(connection);
+            Open();
             relayed.Clear();
 
             PlayConnectionChanges();
@@ -85,7 +85,7 @@ namespace Autodesk.Map.IM.RibbonItems.Tests
         [Fact]
         public void AfterARefreshEachChangeArrivesOnceAndAfterTheWorkspaceClosesNone()
         {
-            var application = Open(connection);
+            var application = Open();
             application.RefreshWorkspace();
             relayed.Clear();
 
@@ -101,7 +101,7 @@ namespace Autodesk.Map.IM.RibbonItems.Tests
         [Fact]
         public void SwitchingApplicationsClosesTheOldWorkspaceAndOpensTheNewOne()
         {
-            var first = Open(connection);
+            var first = Open();
             var otherConnection = new TBConnection(true, false);
             var second = new Application(new TBConnection(true, false));
             second.Documents.Add(new Document(otherConnection));
@@ -116,10 +116,10 @@ namespace Autodesk.Map.IM.RibbonItems.Tests
             Assert.Equal(new object[] { first, second, otherConnection }, relayed.Select(e => e.InnerSender));
         }
 
-        private static Application Open(TBConnection documentConnection)
+        private Application Open()
         {
             var application = new Application(new TBConnection(true, false));
-            application.Documents.Add(new Document(documentConnection));
+            application.Documents.Add(new Document(connection));
             application.Activate();
             application.OpenWorkspace(new Workspace());
             return application;
@@ -144,6 +144,9 @@ namespace Autodesk.Map.IM.RibbonItems.Tests
             connection.Jobs.Remove(job);
         }
 
+        /// <summary>
+        /// The job or job topic the event data carries, else the kind of event data.
+        /// </summary>
         private static object Carried(EventArgs e)
         {
             switch (e)
