@@ -360,10 +360,6 @@ namespace Autodesk.AutoCAD.Runtime
 
     public class Exception : System.Exception
     {
-        public Exception(string message)
-            : base(message)
-        {
-        }
     }
 }
 
