@@ -761,7 +761,10 @@ namespace Autodesk.Map.IM.RibbonItems
             {
                 // Update the existing map definition mapping
                 var mapMapping = displayModelMapping[currentMapDMId].Value;
-                var oldMapResourceId = mapMapping[currentMapDMMapId].Value;
+                // A map added to the display model after its first publish has no entry yet.
+                KeyValuePair<string, string> oldMapMapping;
+                mapMapping.TryGetValue(currentMapDMMapId, out oldMapMapping);
+                var oldMapResourceId = oldMapMapping.Value;
 
                 // A re-publish to the identical resource id (ignoring case) leaves the settings
                 // unchanged and skips the write-back below.

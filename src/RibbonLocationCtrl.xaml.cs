@@ -24,6 +24,11 @@ namespace Autodesk.Map.IM.RibbonItems
 		/// time OnUIStateChanged ignores LocationChanged.
 		/// </summary>
 		private bool savingLocationActive;
+		/// <summary>
+		/// The definitions that carry OnLocationDefUpdated, kept so the handler is removed from
+		/// them even after the active document or its connection has changed.
+		/// </summary>
+		private readonly List<LocationDef> m_subscribedLocationDefs = new List<LocationDef>();
 
 		public RibbonLocationCtrl()
 		{
@@ -66,6 +71,7 @@ namespace Autodesk.Map.IM.RibbonItems
 				{
 					var item = new ComboBoxItem {Content = locDef};
 					locDef.Updated += OnLocationDefUpdated;
+					m_subscribedLocationDefs.Add(locDef);
 					cmbLocation.Items.Add(item);
 				}
 				PreSelectLocation();
@@ -74,18 +80,17 @@ namespace Autodesk.Map.IM.RibbonItems
 
 		private void RemoveLocationDefUpdatedEvents()
 		{
-			if(m_uiServices.ActiveDocument != null)
+			foreach (LocationDef locDef in m_subscribedLocationDefs)
 			{
-				foreach (LocationDef locDef in m_uiServices.ActiveDocument.Connection.LocationDefs)
-				{
-					locDef.Updated -= OnLocationDefUpdated;	
-				}
+				locDef.Updated -= OnLocationDefUpdated;	
 			}
+			m_subscribedLocationDefs.Clear();
 		}
 
 		/// <summary>
 		/// Matches by reference against each item's Content. If the service's location is found and
-		/// is not already selected, that item is selected; in every other case index 0, the default
+		/// is not already selected, that item is selected; if it is already selected, nothing
+		/// changes; if it is not found, or there is no location or document, index 0, the default
 		/// item, is chosen. Changing the selection raises OnComboboxSelectionChanged, which writes
 		/// the choice back to the service.
 		/// </summary>
@@ -107,7 +112,7 @@ namespace Autodesk.Map.IM.RibbonItems
 				{
 					cmbLocation.SelectedItem = toSelect;
 				}
-				else 
+				else if (toSelect == null)
 				{
 					cmbLocation.SelectedIndex = 0;	
 				}

@@ -440,11 +440,12 @@ namespace Autodesk.Map.IM.RibbonItems
 		}
 
 		/// <summary>
-		/// Detaches per-document handlers when a workspace is open, plus the WorkspaceOpened,
-		/// WorkspaceClose and WorkspaceClosed handlers; instance keeps its reference.
+		/// Detaches the ApplicationActivated handler, per-document handlers when a workspace is open,
+		/// and every application handler; instance keeps its reference.
 		/// </summary>
 		void IDisposable.Dispose()
 		{
+			Application.ApplicationActivated -= OnApplicationActivated;
 			if (activeApplication != null)
 			{
 				if (activeApplication.Workspace != null)
@@ -452,6 +453,8 @@ namespace Autodesk.Map.IM.RibbonItems
 				activeApplication.WorkspaceOpened -= OnTopobaseWorkspaceOpened;
 				activeApplication.WorkspaceClose -= OnTopobaseWorkspaceClose;
 				activeApplication.WorkspaceClosed -= OnTopobaseWorkspaceClosed;
+				activeApplication.WorkspaceRefreshed -= OnTopobaseWorkspaceRefreshed;
+				activeApplication.Unload -= OnApplicationUnload;
 			}
 		}
 	}

@@ -16,12 +16,12 @@ namespace Autodesk.Map.IM.RibbonItems.Tests
     {
         private readonly PublishToMapGuideListener host = PublishToMapGuideListener.Instance;
         private readonly ISettings settings;
+        private readonly DisplayModel streets = new DisplayModel("Streets.tbdm", "Streets", null);
+        private readonly MapDocumentManager documents = new MapDocumentManager();
 
         public PublishMappingTests()
         {
-            var streets = new DisplayModel("Streets.tbdm", "Streets", null);
             var drawing = new Drawing();
-            var documents = new MapDocumentManager();
             documents.Documents.Add(new MapDocument(drawing, new DisplayModelMap(streets, "Roads.map", "Roads", "")));
             new DisplayModelMap(streets, "Lights.map", "Lights", "");
             var generator = Generator(documents);
@@ -59,6 +59,20 @@ namespace Autodesk.Map.IM.RibbonItems.Tests
             host.Publish("Library://Other", "Roads");
             Assert.Equal("Library://Other/Roads.MapDefinition", Mapped("Roads.map"));
             Assert.Equal("", Mapped("Lights.map"));
+        }
+
+        [Fact]
+        public void PublishOfAMapAddedAfterTheFirstPublishAddsItsEntry()
+        {
+            host.Publish("Library://Web", "Roads");
+            var signs = new Drawing();
+            documents.Documents.Add(new MapDocument(signs, new DisplayModelMap(streets, "Signs.map", "Signs", "")));
+            AcadCore.DocumentManager.MdiActiveDocument = signs;
+
+            host.Publish("Library://Web", "Signs");
+
+            Assert.Equal("Library://Web/Signs.MapDefinition", Mapped("Signs.map"));
+            Assert.Equal("Library://Web/Roads.MapDefinition", Mapped("Roads.map"));
         }
 
         [Fact]
