@@ -333,11 +333,11 @@ namespace Autodesk.Map.IM.RibbonItems
             // The default is Discard. The prompt is shown only when at least one document is
             // managed and import is possible; otherwise the model is silently reloaded from its
             // resource.
-            int brn = BUTTON_ID_FOR_DISCARD_LAYER_SETTINGS;
+            int buttonId = BUTTON_ID_FOR_DISCARD_LAYER_SETTINGS;
             if (m_uiServices.NumberOfManagedDocuments > 0 && m_uiServices.CanImport)
-            { brn = ShowKeepLayerSettingsWarning(); }
+            { buttonId = ShowKeepLayerSettingsWarning(); }
 
-            switch (brn)
+            switch (buttonId)
             {
                 /* Keep */
               case BUTTON_ID_FOR_KEEP_LAYER_SETTINGS:
@@ -410,18 +410,18 @@ namespace Autodesk.Map.IM.RibbonItems
           // that case the view extents are taken from the active view instead of from each managed
           // document.
           bool isLeisureMode = false;
-          string bla = "";
+          string drawnDisplayModelName = "";
           if (doc.UserData.ContainsKey("DisplayModelName"))
-            bla = (string)doc.UserData["DisplayModelName"];
-          if ((m_uiServices.CurrentDisplayModel != null && m_uiServices.CurrentDisplayModel.Definition.Name.Equals(bla)) ||
-            (m_uiServices.PreviousDisplayModel != null && m_uiServices.PreviousDisplayModel.Definition.Name.Equals(bla)))
+            drawnDisplayModelName = (string)doc.UserData["DisplayModelName"];
+          if ((m_uiServices.CurrentDisplayModel != null && m_uiServices.CurrentDisplayModel.Definition.Name.Equals(drawnDisplayModelName)) ||
+            (m_uiServices.PreviousDisplayModel != null && m_uiServices.PreviousDisplayModel.Definition.Name.Equals(drawnDisplayModelName)))
           {
             isLeisureMode = true;
           }
 
           #region disable isleisuremode for different datums
-          Autodesk.Gis.Map.MapApplication application1 = Autodesk.Gis.Map.HostMapApplicationServices.Application;
-          ProjectModel activeProject = application1.ActiveProject;
+          Autodesk.Gis.Map.MapApplication mapApplication = Autodesk.Gis.Map.HostMapApplicationServices.Application;
+          ProjectModel activeProject = mapApplication.ActiveProject;
           // Leisure mode is turned off as soon as any map of the model uses a coordinate system
           // other than the active project's projection. A view taken from the active drawing would
           // be in the wrong system.
@@ -577,8 +577,8 @@ namespace Autodesk.Map.IM.RibbonItems
       // command.
       if (m_uiServices.IsBusy)
       {
-        int brn = ShowCommandInProgressWarning();
-        if (brn != BUTTON_ID_FOR_STOP_RUNNING_COMMAND)
+        int buttonId = ShowCommandInProgressWarning();
+        if (buttonId != BUTTON_ID_FOR_STOP_RUNNING_COMMAND)
         { return; }
       }
 
@@ -604,8 +604,8 @@ namespace Autodesk.Map.IM.RibbonItems
 
       if (m_uiServices.IsBusy)
       {
-        int brn = ShowCommandInProgressWarning();
-        if (brn != BUTTON_ID_FOR_STOP_RUNNING_COMMAND)
+        int buttonId = ShowCommandInProgressWarning();
+        if (buttonId != BUTTON_ID_FOR_STOP_RUNNING_COMMAND)
         { return; }
       }
 
@@ -970,8 +970,8 @@ namespace Autodesk.Map.IM.RibbonItems
     }
     internal static void ShowDisplayModelManagementDialog([NotNull] Application application, [NotNull] IDisplayModel displayModel, [CanBeNull] IDisplayModel originalDisplayModel, EnhancedDisplayModelDialogMode dialogMode)
     {
-      var dssh = new EnhancedDisplayModelPropertiesDialog(application, displayModel, originalDisplayModel, dialogMode);
-      AcadApplication.ShowModelessWindow(dssh);
+      var dialog = new EnhancedDisplayModelPropertiesDialog(application, displayModel, originalDisplayModel, dialogMode);
+      AcadApplication.ShowModelessWindow(dialog);
     }
 
     private void UpdateComboBox(string displayModelResourceId, string displayModelName)
