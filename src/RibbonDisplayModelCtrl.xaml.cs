@@ -146,14 +146,14 @@ namespace Autodesk.Map.IM.RibbonItems
         }
         saveDMCommand.SaveDisplayModel(syncedDM);
       }
-      catch (DisplayModelException Exception)
+      catch (DisplayModelException ex)
       {
-        string message = FormatExceptionText(Exception);
+        string message = FormatExceptionText(ex);
         m_uiServices.ShowExceptionMessageBox(String.Format("Save Display Model failed. {0}", message));
       }
-      catch (Exception Exception)
+      catch (Exception ex)
       {
-        ModuleExceptionHandler.HandleExceptionAsync(Exception);
+        ModuleExceptionHandler.HandleExceptionAsync(ex);
       }
     }
 
@@ -175,14 +175,14 @@ namespace Autodesk.Map.IM.RibbonItems
         // along for comparison.
         ShowDisplayModelManagementDialog(application, (IDisplayModel)syncedDM.Clone(), oldDisplayModel, EnhancedDisplayModelDialogMode.Clone);
       }
-      catch (DisplayModelException Exception)
+      catch (DisplayModelException ex)
       {
-        string message = FormatExceptionText(Exception);
+        string message = FormatExceptionText(ex);
         m_uiServices.ShowExceptionMessageBox(String.Format("Save Display Model as failed. {0}", message));
       }
-      catch (Exception Exception)
+      catch (Exception ex)
       {
-        ModuleExceptionHandler.HandleExceptionAsync(Exception);
+        ModuleExceptionHandler.HandleExceptionAsync(ex);
       }
     }
 
@@ -219,9 +219,9 @@ namespace Autodesk.Map.IM.RibbonItems
           new ConfigDialog(application, mapNameList);
         }
       }
-      catch (Exception Exception)
+      catch (Exception ex)
       {
-        ModuleExceptionHandler.HandleExceptionAsync(Exception);
+        ModuleExceptionHandler.HandleExceptionAsync(ex);
       }
     }
 
@@ -245,14 +245,14 @@ namespace Autodesk.Map.IM.RibbonItems
         UpdateComboBox(resourceId, openDMCommand.FileName);
         AcadApplication.DocumentManager.MdiActiveDocument.Editor.WriteMessage(String.Format(Properties.Resources.OpenDMCommand_Succeeded, m_uiServices.CurrentDisplayModel.ResourceId));
       }
-      catch (RMFileNotReadableException Exception)
+      catch (RMFileNotReadableException ex)
       {
-        string message = FormatExceptionText(Exception);
+        string message = FormatExceptionText(ex);
         m_uiServices.ShowExceptionMessageBox(String.Format(Properties.Resources.DisplayModelCouldNotBeLoaded, message));
       }
-      catch (Exception Exception)
+      catch (Exception ex)
       {
-        ModuleExceptionHandler.HandleExceptionAsync(Exception);
+        ModuleExceptionHandler.HandleExceptionAsync(ex);
       }
     }
 
@@ -269,9 +269,9 @@ namespace Autodesk.Map.IM.RibbonItems
         m_uiServices.CurrentDisplayModel = null;
         OnGenerateGraphicCommand();
       }
-      catch (Exception Exception)
+      catch (Exception ex)
       {
-        ModuleExceptionHandler.HandleExceptionAsync(Exception);
+        ModuleExceptionHandler.HandleExceptionAsync(ex);
       }
     }
 
@@ -373,9 +373,9 @@ namespace Autodesk.Map.IM.RibbonItems
                     m_uiServices.AddDocumentsUserData(newDM, true);
                   }
                 }
-                catch (ImportFromMapFailedException Exception)
+                catch (ImportFromMapFailedException ex)
                 {
-                  string message = FormatExceptionText(Exception);
+                  string message = FormatExceptionText(ex);
                   m_uiServices.ShowInfoMessageBox(String.Format(Properties.Resources.ImportOfDisplayModelFailed, message));
                   // On an import failure the previously drawn model is restored and no redraw
                   // happens.
@@ -511,39 +511,39 @@ namespace Autodesk.Map.IM.RibbonItems
       {
         m_uiServices.ShowExceptionMessageBox(Properties.Resources.AutoCADBusyTerminateFirst);
       }
-      catch (DrawingInMapFailedException Exception)
+      catch (DrawingInMapFailedException ex)
       {
-        string message = FormatExceptionText(Exception);
+        string message = FormatExceptionText(ex);
         m_uiServices.ShowExceptionMessageBox(String.Format(Properties.Resources.DrawingOfDisplayModelFailed, message));
       }
-      catch (GraphicsGenerationException Exception)
+      catch (GraphicsGenerationException ex)
       {
-        string message = FormatExceptionText(Exception);
+        string message = FormatExceptionText(ex);
         m_uiServices.ShowExceptionMessageBox(String.Format(Properties.Resources.GraphicsGenerationFailed, message));
       }
-      catch (Display.DisplayModelManagement.ResourceDoesNotExistException Exception)
+      catch (Display.DisplayModelManagement.ResourceDoesNotExistException ex)
       {
-        string message = FormatExceptionText(Exception);
+        string message = FormatExceptionText(ex);
         m_uiServices.ShowExceptionMessageBox(String.Format(Properties.Resources.DisplayModelCouldNotBeLoaded, message));
       }
-      catch (RMFileNotReadableException Exception)
+      catch (RMFileNotReadableException ex)
       {
-        string message = FormatExceptionText(Exception);
+        string message = FormatExceptionText(ex);
         m_uiServices.ShowExceptionMessageBox(String.Format(Properties.Resources.DisplayModelCouldNotBeLoaded, message));
       }
-      catch (DisplayModelException Exception)
+      catch (DisplayModelException ex)
       {
-        string message = FormatExceptionText(Exception);
+        string message = FormatExceptionText(ex);
         m_uiServices.ShowExceptionMessageBox(String.Format("Graphics Generation failed due to an unknown Display Model error. {0}", message));
       }
-      catch (SEHException Exception)
+      catch (SEHException ex)
       {
-        string message = FormatExceptionText(Exception);
+        string message = FormatExceptionText(ex);
         m_uiServices.ShowExceptionMessageBox(String.Format(Properties.Resources.GraphicsGenerationFailedUnknown, message));
       }
-      catch (Exception Exception)
+      catch (Exception ex)
       {
-        ModuleExceptionHandler.HandleExceptionAsync(Exception);
+        ModuleExceptionHandler.HandleExceptionAsync(ex);
       }
     }
 
@@ -613,24 +613,24 @@ namespace Autodesk.Map.IM.RibbonItems
       Autodesk.AutoCAD.Internal.Utils.Do_Cmd(cmd, false, true, false, false);
     }
 
-    private void OnComboBoxSelectionChanged(object sender, SelectionChangedEventArgs Event)
+    private void OnComboBoxSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
       try
       {
         // With no workspace or an empty selection change, the selection is reset and nothing is
         // loaded.
-        if (m_uiServices.CurrentWorkspace == null || Event.AddedItems.Count < 1)
+        if (m_uiServices.CurrentWorkspace == null || e.AddedItems.Count < 1)
         {
           SelectComboBoxEntry(null);
           return;
         }
 
-        var selectedItem = Event.AddedItems[0] as ComboBoxItem;
+        var selectedItem = e.AddedItems[0] as ComboBoxItem;
         if (selectedItem == null)
         {
-          if (Event.AddedItems[0] is MenuItem)
+          if (e.AddedItems[0] is MenuItem)
           {
-            var addedMenuItem = (MenuItem)Event.AddedItems[0];
+            var addedMenuItem = (MenuItem)e.AddedItems[0];
 
             // Picking a menu item selects it as if it were a model. The box is set back to the
             // current model before the command runs.
@@ -664,7 +664,7 @@ namespace Autodesk.Map.IM.RibbonItems
           // does nothing.
           if (resourceId == previousDM.FileName || resourceId == previousDM.ResourceId)
           {
-            Event.Handled = true;
+            e.Handled = true;
             return;
           }
         }
@@ -678,32 +678,32 @@ namespace Autodesk.Map.IM.RibbonItems
           m_uiServices.PushLastUsedDisplayModel(m_uiServices.CurrentDisplayModel.ResourceId,
             m_uiServices.CurrentDisplayModel.Definition.Name);
         }
-        catch (ResourceInvalidException Exception)
+        catch (ResourceInvalidException ex)
         {
           // Invalid or missing models are dropped from the last-used list. An unreadable file is
           // also dropped, but other model errors keep the entry.
-          RemoveInvalidDisplayModelFromComboBox(resourceId, Exception.Message);
+          RemoveInvalidDisplayModelFromComboBox(resourceId, ex.Message);
         }
-        catch (Display.DisplayModelManagement.ResourceDoesNotExistException Exception)
+        catch (Display.DisplayModelManagement.ResourceDoesNotExistException ex)
         {
-          RemoveInvalidDisplayModelFromComboBox(resourceId, Exception.Message);
+          RemoveInvalidDisplayModelFromComboBox(resourceId, ex.Message);
         }
-        catch (RMFileNotReadableException Exception)
+        catch (RMFileNotReadableException ex)
         {
-          string message = FormatExceptionText(Exception);
+          string message = FormatExceptionText(ex);
           m_uiServices.ShowExceptionMessageBox(String.Format(Properties.Resources.DisplayModelCouldNotBeLoaded, message));
           m_uiServices.RemoveFromUsedDisplayModels(resourceId);
         }
-        catch (DisplayModelException Exception)
+        catch (DisplayModelException ex)
         {
-          string message = FormatExceptionText(Exception);
+          string message = FormatExceptionText(ex);
           m_uiServices.ShowExceptionMessageBox(String.Format(Properties.Resources.DisplayModelCouldNotBeLoaded, message));
         }
       }
-      catch (Exception Exception)
+      catch (Exception ex)
       {
         // This handler uses the synchronous exception handler, unlike the command methods.
-        ModuleExceptionHandler.HandleException(Exception);
+        ModuleExceptionHandler.HandleException(ex);
       }
     }
 
@@ -1335,14 +1335,14 @@ namespace Autodesk.Map.IM.RibbonItems
               ShowDisplayModelManagementDialog(m_uiServices.ActiveApplication, (IDisplayModel)displayModel.Clone(), null, EnhancedDisplayModelDialogMode.Clone);
 
             }
-            catch (DisplayModelException Exception)
+            catch (DisplayModelException ex)
             {
-              string message = FormatExceptionText(Exception);
+              string message = FormatExceptionText(ex);
               m_uiServices.ShowExceptionMessageBox(String.Format("Save Display Model as failed. {0}", message));
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-              ModuleExceptionHandler.HandleExceptionAsync(Exception);
+              ModuleExceptionHandler.HandleExceptionAsync(ex);
             }
           }
         }
@@ -1378,9 +1378,9 @@ namespace Autodesk.Map.IM.RibbonItems
           return false;
         }
       }
-      catch (CommandRegistry.API.CommandRegistryException Exception)
+      catch (CommandRegistry.API.CommandRegistryException ex)
       {
-        commandService.WriteMessage(Exception.Message);
+        commandService.WriteMessage(ex.Message);
         return false;
       }
 
