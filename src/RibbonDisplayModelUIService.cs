@@ -121,7 +121,7 @@ namespace Autodesk.Map.IM.RibbonItems
 	    /// <param name="e"> An <see cref="EventArgs"/> object that contains status information. </param>
 	    private void Application_Unload(object sender, EventArgs e)
         {
-            var appCast = (Application)sender;
+            var application = (Application)sender;
             // This is a reference comparison. Unloading an application that is not the active one
             // only reports its count.
             if ((sender == activeApplication))
@@ -129,15 +129,14 @@ namespace Autodesk.Map.IM.RibbonItems
                 UnregisterFromActiveInstances();
             }
             int count;
-            // appCast can only be null when the sender was null, since the cast of null succeeds.
-            if (appCast != null && generateGraphicCountDictionary.TryGetValue(appCast, out count))
+            // application can only be null when the sender was null, since the cast of null succeeds.
+            if (application != null && generateGraphicCountDictionary.TryGetValue(application, out count))
             {
-                string appGenType = "Standard";
                 // The number of graphics generations for this application is reported once, when
                 // it unloads. The entry is then removed, so a reloaded application starts counting
                 // from zero.
-                GenerateGraphicWP.SetWaypoint(appGenType, count, appCast.Connection.Identifier.EnterpriseMode);
-                generateGraphicCountDictionary.Remove(appCast);
+                GenerateGraphicWP.SetWaypoint("Standard", count, application.Connection.Identifier.EnterpriseMode);
+                generateGraphicCountDictionary.Remove(application);
             }
         }
 

@@ -1023,8 +1023,7 @@ namespace Autodesk.Map.IM.RibbonItems
 			{
 				if (FilterChanged != null)
 				{
-					var e = new EventArgs();
-					FilterChanged(this, e);
+					FilterChanged(this, new EventArgs());
 				}
 			}
 			internal ObservableCollection<object> Items
